@@ -8,6 +8,7 @@ namespace WPFDXGISharpDX
     using SharpDX.DXGI;
     using SharpDX.Direct3D11;
     using SharpDX;
+    using Device = SharpDX.Direct3D11.Device;
 
     internal class DesktopDuplication : ICaptureMethod, IDisposable
     {
@@ -300,7 +301,7 @@ namespace WPFDXGISharpDX
                     // It is color so just do a copy
                     uint[] texture = new uint[this.PtrInfo.BufferSize / 4];
 
-                    Buffer.BlockCopy(this.PtrInfo.PtrShapeBuffer, 0, texture, 0, texture.Length * 4);
+                    System.Buffer.BlockCopy(this.PtrInfo.PtrShapeBuffer, 0, texture, 0, texture.Length * 4);
 
 
                     for (int row = 0; row < textureHeight; row++)
