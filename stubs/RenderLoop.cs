@@ -8,7 +8,7 @@ namespace SharpDX.Windows
 {
     public class RenderLoop : IDisposable
     {
-        private Control control;
+        private readonly Control control;
 
         public RenderLoop(Control control)
         {
@@ -20,17 +20,12 @@ namespace SharpDX.Windows
         /// </summary>
         public bool NextFrame()
         {
-            if (control == null || control.IsDisposed)
-            {
-                return false;
-            }
             Application.DoEvents();
             return !control.IsDisposed;
         }
 
         public void Dispose()
         {
-            control = null;
         }
     }
 }
