@@ -38,14 +38,18 @@ namespace WPFDXGISharpDX
         {
             #region Creating Output Duplication
 
-            // Now Duplicate output from desktop
+            // Now Duplicate output from desktop; a duplication disposed by an earlier stop is
+            // dropped, so no match leaves it null.
+            this._duplication = null;
             using (var f = factory.QueryInterface<Factory1>())
             {
                 // Finds the output whose device name equals SourceName; desktopDesc is filled with
                 // that output's description.
                 foreach (var adapter in f.Adapters)
+                using (adapter)
                 {                  
                     foreach (var output in adapter.Outputs)
+                    using (output)
                     {
                         if (output.Description.DeviceName == this.SourceName)
                         {
@@ -60,6 +64,14 @@ namespace WPFDXGISharpDX
                         }
                     }
                 }
+            }
+
+            // Set even when no output has that name, so the one render loop still owns the session
+            // and runs with null frames until it is stopped.
+            IsCapturing = true;
+            if (this._duplication == null)
+            {
+                return;
             }
 
             // A GPU-only copy target the size of the current desktop mode, so each acquired frame
@@ -79,7 +91,6 @@ namespace WPFDXGISharpDX
             m_SharedSurf = new Texture2D(device, texdes);
 
             // PtrInfo is reset on each start, so pointer position and shape are collected afresh.
-            IsCapturing = true;
             PtrInfo = new PointerInfo();
 
             #endregion
@@ -246,15 +257,17 @@ namespace WPFDXGISharpDX
                 uint desktopStartIndexX = (uint)((desktopX < 0) ? (-1 * desktopX) : 0);
                 uint desktopStartIndexY = (uint)((desktopY < 0) ? (-1 * desktopY) : 0);
 
-                textureHeight = this.PtrInfo.ShapeInfo.Height;
-                textureWidth = this.PtrInfo.ShapeInfo.Width;
+                // The loops cover only the clipped, on-screen part; the buffer keeps the full
+                // shape size that DrawMouse uploads, with that part at its place in the shape.
+                int shapeHeight = this.PtrInfo.ShapeInfo.Height;
+                int shapeWidth = this.PtrInfo.ShapeInfo.Width;
                 if (IsMono)
                 {
-                    textureHeight /= 2;
+                    shapeHeight /= 2;
                 }
                 // Sized at four uints per pixel, more than the one uint per pixel written; only
                 // the first width*height entries are used as texture data.
-                InitBuffer32 = new uint[textureWidth * textureHeight * 4];
+                InitBuffer32 = new uint[shapeWidth * shapeHeight * 4];
                 System.Array.Clear(InitBuffer32, 0, InitBuffer32.Length);
                 if (IsMono)
                 {
@@ -281,7 +294,7 @@ namespace WPFDXGISharpDX
                             uint Xor2Shape = (uint)((And2 != 0) ? 0x00FFFFFF : 0);
                             // Desktop pixels are read using the mapped row pitch (stride in
                             // uints), which may be wider than the staging texture width.
-                            InitBuffer32[((row * textureWidth) + col)] = (*((uint*)((byte*)desktopTexture + ((row * desktopTextureStride) + col) * 4)) & And1Shape) ^ Xor2Shape;
+                            InitBuffer32[((row + desktopStartIndexY) * shapeWidth) + col + desktopStartIndexX] = (*((uint*)((byte*)desktopTexture + ((row * desktopTextureStride) + col) * 4)) & And1Shape) ^ Xor2Shape;
 
                             // Adjust pixels for For mono bitmaps we need to move the pixel theough the bit
                             // we accomplis so by shifting the bit
@@ -313,12 +326,12 @@ namespace WPFDXGISharpDX
                             if (MaskVal != 0)
                             {
                                 // Mask was 0xFF
-                                InitBuffer32[(row * textureWidth) + col] = (*((uint*)((byte*)desktopTexture + ((row * desktopTextureStride) + col) * 4))) ^ texture[(col + desktopStartIndexX) + ((row + desktopStartIndexY) * (this.PtrInfo.ShapeInfo.Pitch / 4))] | 0xFF000000;
+                                InitBuffer32[((row + desktopStartIndexY) * shapeWidth) + col + desktopStartIndexX] = (*((uint*)((byte*)desktopTexture + ((row * desktopTextureStride) + col) * 4))) ^ texture[(col + desktopStartIndexX) + ((row + desktopStartIndexY) * (this.PtrInfo.ShapeInfo.Pitch / 4))] | 0xFF000000;
                             }
                             else
                             {
                                 // Mask was 0x00
-                                InitBuffer32[(row * textureWidth) + col] = texture[(col + desktopStartIndexX) + ((row + desktopStartIndexY) * (this.PtrInfo.ShapeInfo.Pitch / 4))] | 0xFF000000;
+                                InitBuffer32[((row + desktopStartIndexY) * shapeWidth) + col + desktopStartIndexX] = texture[(col + desktopStartIndexX) + ((row + desktopStartIndexY) * (this.PtrInfo.ShapeInfo.Pitch / 4))] | 0xFF000000;
                             }
                         }
                     }
