@@ -40,8 +40,8 @@ namespace WPFDXGISharpDX {
         }
 
         /// <summary>
-        /// Set to make the render loop in Button_Click exit on its next frame; the loop resets it
-        /// after leaving, so it must not be reset by anyone else.
+        /// Set to make the render loop in Button_Click exit on its next frame; Button_Click resets it
+        /// before starting capture, so a signal left over from an earlier stop is dropped.
         /// </summary>
         static ManualResetEvent mre_renderloop = new ManualResetEvent(false);
         /// <summary>
@@ -154,12 +154,16 @@ namespace WPFDXGISharpDX {
             // The name is copied first because clearing the list fires SelectionChanged with a
             // null item, which overwrites _previousDevice.
             var previousText = _previousDevice;
+            // Read before clearing, since that stops the capture.
+            var wasCapturing = _captureMethod.IsCapturing;
 
             monitors.Clear();
 
             using (var factory = new Factory1()) {
-                foreach (var adapter in factory.Adapters) {
-                    foreach (var o in adapter.Outputs) {
+                foreach (var adapter in factory.Adapters)
+                using (adapter) {
+                    foreach (var o in adapter.Outputs)
+                    using (o) {
                         monitors.Add(o.Description.DeviceName);
                     }
                 }
@@ -177,11 +181,9 @@ namespace WPFDXGISharpDX {
                         mre_renderloop.Set();
                         this._captureMethod.StopCapture();
                     }
-                    // An index of -1 means the previous device is gone after the change, so
-                    // capture is not restarted.
-                    if (index != -1) {
-                        // If no capture was running, nothing sets this event until a later loop
-                        // ends, so the thread stays blocked until then.
+                    // Only a capture that was running is restarted; an index of -1 means the
+                    // previous device is gone after the change, so capture is not restarted.
+                    if (wasCapturing && index != -1) {
                         mre_thread.WaitOne();
                         // Button_Click must run on the UI thread, since it builds controls and
                         // runs the render loop there.
@@ -206,6 +208,7 @@ namespace WPFDXGISharpDX {
         private void Button_Click(object sender, RoutedEventArgs e) {
             // Only one render loop may run at a time; a second click while capturing does nothing.
             if (_captureMethod.IsCapturing) return;
+            mre_renderloop.Reset();
 
             // A fresh panel is created each time because the previous one is disposed when a
             // capture loop ends.
@@ -259,7 +262,8 @@ namespace WPFDXGISharpDX {
 
             device.ImmediateContext.InputAssembler.InputLayout = layout;
             device.ImmediateContext.VertexShader.Set(VertexShader);
-            device.ImmediateContext.PixelShader.SetSampler(0, new SamplerState(device, samplerDesc));
+            var samplerState = new SamplerState(device, samplerDesc);
+            device.ImmediateContext.PixelShader.SetSampler(0, samplerState);
             device.ImmediateContext.PixelShader.Set(PixelShader);
 
             device.ImmediateContext.InputAssembler.PrimitiveTopology = PrimitiveTopology.TriangleList;
@@ -281,7 +285,8 @@ namespace WPFDXGISharpDX {
             blendStateDesc.RenderTarget[0].DestinationAlphaBlend = BlendOption.InverseSourceAlpha;
             blendStateDesc.RenderTarget[0].AlphaBlendOperation = BlendOperation.Add;
             blendStateDesc.RenderTarget[0].RenderTargetWriteMask = ColorWriteMaskFlags.All;
-            device.ImmediateContext.OutputMerger.BlendState = new BlendState(device, blendStateDesc);
+            var blendState = new BlendState(device, blendStateDesc);
+            device.ImmediateContext.OutputMerger.BlendState = blendState;
 
             bool isResized = false;
             // Only a flag is set here; buffers are resized inside the loop, where no draw is in
@@ -403,9 +408,6 @@ namespace WPFDXGISharpDX {
                     } else continue;
 
                 }
-                // Reset here so the next capture loop does not exit immediately on a signal left
-                // over from this stop.
-                mre_renderloop.Reset();
             }
             VertexShaderByteCode.Dispose();
             VertexShader.Dispose();
@@ -413,6 +415,8 @@ namespace WPFDXGISharpDX {
             PixelShader.Dispose();
             vertices.Dispose();
             layout.Dispose();
+            samplerState.Dispose();
+            blendState.Dispose();
             renderView.Dispose();
             backBuffer.Dispose();
             swapChain.Dispose();
