@@ -221,7 +221,7 @@ namespace WPFDXGISharpDX
             int desktopTextureStartX = (desktopX < 0) ? 0 : desktopX;
             int desktopTextureStartY = (desktopY < 0) ? 0 : desktopY;
 
-            Texture2DDescription texDsec = new Texture2DDescription
+            Texture2DDescription texDesc = new Texture2DDescription
             {
                 Width = this.PtrInfo.ShapeInfo.Width,
                 Height = (IsMono) ? this.PtrInfo.ShapeInfo.Height / 2 : this.PtrInfo.ShapeInfo.Height,
@@ -238,7 +238,7 @@ namespace WPFDXGISharpDX
 
             // A CPU-readable staging copy of the desktop under the pointer is needed because
             // masked shapes are combined with the pixels beneath them.
-            SharpDX.Direct3D11.Texture2D textureToMap = new SharpDX.Direct3D11.Texture2D(device, texDsec);
+            SharpDX.Direct3D11.Texture2D textureToMap = new SharpDX.Direct3D11.Texture2D(device, texDesc);
             ResourceRegion resourceRegion = new ResourceRegion(desktopTextureStartX, desktopTextureStartY, 0, desktopTextureStartX + textureWidth, desktopTextureStartY + textureHeight, 1);
 
             device.ImmediateContext.CopySubresourceRegion(m_SharedSurf, 0, resourceRegion, textureToMap, 0);
@@ -273,38 +273,38 @@ namespace WPFDXGISharpDX
                 {
                     for (int row = 0; row < textureHeight; row++)
                     {
-                        byte And2Shape = 0x80;
+                        byte Mask = 0x80;
                         // One bit per pixel, most significant bit first; start at the bit for the
                         // first visible column within its byte, e.g. a skip of 10 columns gives
                         // byte 1, mask 0x20.
-                        And2Shape = (byte)(And2Shape >> (byte)(desktopStartIndexX % 8));
+                        Mask = (byte)(Mask >> (byte)(desktopStartIndexX % 8));
                         for (int col = 0; col < textureWidth; col++)
                         {
                             // Get And and Xor bits
-                            byte And1 = (byte)(this.PtrInfo.PtrShapeBuffer[((col + desktopStartIndexX) / 8) + ((row + desktopStartIndexY) * this.PtrInfo.ShapeInfo.Pitch)] & And2Shape);
+                            byte AndBit = (byte)(this.PtrInfo.PtrShapeBuffer[((col + desktopStartIndexX) / 8) + ((row + desktopStartIndexY) * this.PtrInfo.ShapeInfo.Pitch)] & Mask);
                             // The AND mask is the top half of the shape buffer and the XOR mask
                             // the bottom half, so the second read is offset by half the full
                             // height; ShapeInfo.Height here is still the doubled value.
-                            byte And2 = (byte)(this.PtrInfo.PtrShapeBuffer[((col + desktopStartIndexX) / 8) + ((row + desktopStartIndexY + (this.PtrInfo.ShapeInfo.Height / 2)) * this.PtrInfo.ShapeInfo.Pitch)] & And2Shape);
+                            byte XorBit = (byte)(this.PtrInfo.PtrShapeBuffer[((col + desktopStartIndexX) / 8) + ((row + desktopStartIndexY + (this.PtrInfo.ShapeInfo.Height / 2)) * this.PtrInfo.ShapeInfo.Pitch)] & Mask);
 
                             // An AND bit of 1 keeps the desktop pixel, 0 clears it to opaque
                             // black; the XOR bit then inverts the colour channels, leaving alpha
                             // at 0xFF.
-                            uint And1Shape = (uint)((And1 != 0) ? 0xFFFFFFFF : 0xFF000000);
-                            uint Xor2Shape = (uint)((And2 != 0) ? 0x00FFFFFF : 0);
+                            uint AndMask = (AndBit != 0) ? 0xFFFFFFFF : 0xFF000000;
+                            uint XorMask = (uint)((XorBit != 0) ? 0x00FFFFFF : 0);
                             // Desktop pixels are read using the mapped row pitch (stride in
                             // uints), which may be wider than the staging texture width.
-                            InitBuffer32[((row + desktopStartIndexY) * shapeWidth) + col + desktopStartIndexX] = (*((uint*)((byte*)desktopTexture + ((row * desktopTextureStride) + col) * 4)) & And1Shape) ^ Xor2Shape;
+                            InitBuffer32[((row + desktopStartIndexY) * shapeWidth) + col + desktopStartIndexX] = (*((uint*)((byte*)desktopTexture + ((row * desktopTextureStride) + col) * 4)) & AndMask) ^ XorMask;
 
-                            // Adjust pixels for For mono bitmaps we need to move the pixel theough the bit
-                            // we accomplis so by shifting the bit
-                            if (And2Shape == 0x01)
+                            // Move to the next pixel's bit; after the lowest bit, start again at the
+                            // top bit of the next byte.
+                            if (Mask == 0x01)
                             {
-                                And2Shape = 0x80;
+                                Mask = 0x80;
                             }
                             else
                             {
-                                And2Shape = (byte)(And2Shape >> 1);
+                                Mask = (byte)(Mask >> 1);
                             }
                         }
                     }
@@ -347,13 +347,13 @@ namespace WPFDXGISharpDX
 
         private int DrawMouse(SharpDX.Direct3D11.Device device, ref Texture2D ptrShape)
         {
-            Texture2DDescription texDsec = new Texture2DDescription
+            Texture2DDescription texDesc = new Texture2DDescription
             {
                 ArraySize = 1,
                 BindFlags = BindFlags.ShaderResource,
                 CpuAccessFlags = CpuAccessFlags.None,
                 Format = Format.B8G8R8A8_UNorm,
-                Height = (this.PtrInfo.ShapeInfo.Type == 1) ? this.PtrInfo.ShapeInfo.Height / 2 : this.PtrInfo.ShapeInfo.Height,
+                Height = (this.PtrInfo.ShapeInfo.Type == (int)OutputDuplicatePointerShapeType.Monochrome) ? this.PtrInfo.ShapeInfo.Height / 2 : this.PtrInfo.ShapeInfo.Height,
                 MipLevels = 1,
                 SampleDescription = new SampleDescription(1, 0),
                 Usage = ResourceUsage.Default,
@@ -362,9 +362,9 @@ namespace WPFDXGISharpDX
 
             try
             {
-                // Type 2 is plain colour and is uploaded directly; the other types are masked and
+                // A colour shape is uploaded directly; the other types are masked and
                 // need the desktop pixels under the pointer.
-                if (this.PtrInfo.ShapeInfo.Type == 2)
+                if (this.PtrInfo.ShapeInfo.Type == (int)OutputDuplicatePointerShapeType.Color)
                 {
                     SharpDX.DataStream stream = DataStream.Create<byte>(this.PtrInfo.PtrShapeBuffer, true, false, 0, true);
                     DataRectangle rect = new DataRectangle
@@ -373,13 +373,13 @@ namespace WPFDXGISharpDX
                         Pitch = this.PtrInfo.ShapeInfo.Pitch,
                     };
 
-                    ptrShape = new SharpDX.Direct3D11.Texture2D(device, texDsec, new[] { rect });
+                    ptrShape = new SharpDX.Direct3D11.Texture2D(device, texDesc, new[] { rect });
 
                     stream.Dispose();
                 }
                 else // We need to deal with masking
                 {
-                    bool IsMono = (this.PtrInfo.ShapeInfo.Type == 1);
+                    bool IsMono = (this.PtrInfo.ShapeInfo.Type == (int)OutputDuplicatePointerShapeType.Monochrome);
                     uint[] InitBuffer32 = null;
                     ProcessMonoMask(device, IsMono, ref InitBuffer32);
 
@@ -390,7 +390,7 @@ namespace WPFDXGISharpDX
                         DataPointer = stream.DataPointer,
                         Pitch = this.PtrInfo.ShapeInfo.Width * 4,
                     };
-                    ptrShape = new SharpDX.Direct3D11.Texture2D(device, texDsec, new[] { rect });
+                    ptrShape = new SharpDX.Direct3D11.Texture2D(device, texDesc, new[] { rect });
 
                     stream.Dispose();
 
