@@ -1,7 +1,5 @@
 using System;
-using System.CodeDom;
 using System.Collections.ObjectModel;
-using System.Net.NetworkInformation;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -63,11 +61,9 @@ namespace WPFDXGISharpDX {
                 new WindowInteropHelper(this).Handle);
 
             if (source != null) {
-                IntPtr myWindowHandle = source.Handle;
-
                 // Add event handler
                 source.AddHook(HwndHandler);
-                DeviceNotification.RegisterDeviceNotification(myWindowHandle, false);
+                DeviceNotification.RegisterDeviceNotification(source.Handle, false);
             }
         }
 
@@ -376,21 +372,21 @@ namespace WPFDXGISharpDX {
                             if (pointerShapeInfo.Type == (int)OutputDuplicatePointerShapeType.Monochrome)
                                 h = pointerShapeInfo.Height / 2;
                             //set the scale for cursor
-                            vertexLocalPoints[0].Position.X = (float)(x - centerX) / (float)centerX;
+                            vertexLocalPoints[0].Position.X = (float)(x - centerX) / centerX;
                             // Screen y grows downward while clip-space y grows upward, hence the
                             // sign flip; y+h is the bottom edge of the cursor.
-                            vertexLocalPoints[0].Position.Y = (float)(-1 * (y + h - centerY)) / (float)centerY;
-                            vertexLocalPoints[1].Position.X = (float)(x - centerX) / (float)centerX;
-                            vertexLocalPoints[1].Position.Y = (float)(-1 * (y - centerY)) / (float)centerY;
-                            vertexLocalPoints[2].Position.X = (float)(x + w - centerX) / (float)centerX;
-                            vertexLocalPoints[2].Position.Y = (float)(-1 * (y + h - centerY)) / (float)centerY;
+                            vertexLocalPoints[0].Position.Y = (float)(-1 * (y + h - centerY)) / centerY;
+                            vertexLocalPoints[1].Position.X = (float)(x - centerX) / centerX;
+                            vertexLocalPoints[1].Position.Y = (float)(-1 * (y - centerY)) / centerY;
+                            vertexLocalPoints[2].Position.X = (float)(x + w - centerX) / centerX;
+                            vertexLocalPoints[2].Position.Y = (float)(-1 * (y + h - centerY)) / centerY;
 
                             // Vertices 3 and 4 repeat 2 and 1 so the two triangles share their
                             // diagonal, as in the full-screen quad.
                             vertexLocalPoints[3].Position = vertexLocalPoints[2].Position;
                             vertexLocalPoints[4].Position = vertexLocalPoints[1].Position;
-                            vertexLocalPoints[5].Position.X = (float)(x + w - centerX) / (float)centerX;
-                            vertexLocalPoints[5].Position.Y = (float)(-1 * (y - centerY)) / (float)centerY;
+                            vertexLocalPoints[5].Position.X = (float)(x + w - centerX) / centerX;
+                            vertexLocalPoints[5].Position.Y = (float)(-1 * (y - centerY)) / centerY;
 
                             using (var mousevertices = SharpDX.Direct3D11.Buffer.Create(device, BindFlags.VertexBuffer, vertexLocalPoints))
                                 device.ImmediateContext.InputAssembler.SetVertexBuffers(0, new VertexBufferBinding(mousevertices, Utilities.SizeOf<Vertex>(), 0));
