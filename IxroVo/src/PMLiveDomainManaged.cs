@@ -7,8 +7,8 @@ using System.Runtime.InteropServices;
 namespace IxroVo {
 #region PMLiveDomain
 	public sealed class PMLiveDomainManaged : IDisposable {
-		[DescriptionAttribute("PMLiveDomain wrapper for managed cpp")]
-		[CategoryAttribute("IxroVo")]
+		[Description("PMLiveDomain wrapper for managed cpp")]
+		[Category("IxroVo")]
 		public unsafe PMLiveDomainManaged (PMLiveDomainWin_Export * pExport) {
 			// Keeps the pointer only, with no copy or null check, so the native export must
 			// outlive this wrapper.
